@@ -1,5 +1,4 @@
 using Elvavex.Helpers;
-using Elvavex.Logs.Models;
 using LibGit2Sharp;
 using ProjectsLib.Models;
 using Newtonsoft.Json;

@@ -1,7 +1,6 @@
 using Elvavex.Contents;
 using Elvavex.Web;
 using ProjectsLib.Services;
-using ProjectsLib.Services.Editable;
 
 namespace ProjectsNS.Models {
     

@@ -3,8 +3,6 @@ using Elvavex.Helpers;
 using Elvavex.Web;
 using Elvavex.Web.Models;
 using Microsoft.EntityFrameworkCore;
-using ProjectsLib.Services.Editable;
-using ProjectsNS.Editables;
 using ProjectsNS.Models;
 
 using System.Collections.Generic;
