@@ -25,6 +25,19 @@ namespace Microsoft.Web.Administration
             }
         }
 
+        /// <summary>
+        /// A site's start or stop takes effect at once, as in IIS, without CommitChanges.
+        /// </summary>
+        internal static void SaveState(Site site)
+        {
+            var saved = new ServerManager();
+            var savedSite = saved.Sites[site.Name];
+            if (savedSite == null)
+                return;
+            savedSite.State = site.State;
+            saved.CommitChanges();
+        }
+
         public void CommitChanges()
         {
             var saved = new Configuration() { Sites = this.Sites, ApplicationPools = this.ApplicationPools };
@@ -61,18 +74,20 @@ namespace Microsoft.Web.Administration
     {
         public string Name { get; set; }
         public bool ServerAutoStart { get; set; }
-        public string State { get; set; } = "Stopped";
+        public string State { get; set; }
         public BindingCollection Bindings { get; set; } = new BindingCollection();
         public List<Application> Applications { get; set; } = new List<Application>();
 
         public void Stop()
         {
             this.State = "Stopped";
+            ServerManager.SaveState(this);
         }
 
         public void Start()
         {
             this.State = "Started";
+            ServerManager.SaveState(this);
         }
     }
 

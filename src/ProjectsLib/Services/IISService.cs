@@ -47,15 +47,15 @@ namespace ProjectsLib.Services
                     var appPoolRealName = domain + "_pool";
                     var pool = serverManager.ApplicationPools[appPoolRealName];
 
-                    // A pool named domain + "_pool" that already exists is not assigned, so the
-                    // new site keeps the server's default pool.
+                    // The pool named domain + "_pool" is assigned whether it is made here or
+                    // already exists.
                     if (pool == null)
                     {
                         pool = serverManager.ApplicationPools.Add(appPoolRealName);
                         if (!string.IsNullOrEmpty(netVersion))
                             pool.ManagedRuntimeVersion = netVersion;
-                        staticSite.Applications[0].ApplicationPoolName = appPoolRealName;
                     }
+                    staticSite.Applications[0].ApplicationPoolName = appPoolRealName;
                 }
             }
             serverManager.CommitChanges();
