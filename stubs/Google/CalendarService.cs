@@ -30,7 +30,7 @@ namespace Google.Apis.Calendar.v3
 
     public class EventsResource
     {
-        private static readonly JsonSerializerOptions json = new JsonSerializerOptions(JsonSerializerDefaults.Web) { WriteIndented = true };
+        private static readonly JsonSerializerOptions json = new JsonSerializerOptions(JsonSerializerDefaults.Web) { WriteIndented = true, DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull };
 
         private static string path(string calendarId) => Path.Combine("calendar", calendarId + ".json");
 
