@@ -70,7 +70,7 @@ namespace ProjectsLib.Tests
         }
 
         [Fact]
-        public void CheckCvsGivesTheStoredUrlOnlyWhenItAnswers()
+        public async Task CheckCvsGivesTheStoredUrlOnlyWhenItAnswers()
         {
             var git = this.gitRepository();
             Assert.Equal(git, this.Projects.CheckCvs(new Project() { Name = "acme", VersionControlUrl = git }, null));
@@ -88,7 +88,7 @@ namespace ProjectsLib.Tests
                 context.Response.Close();
             });
             Assert.Equal(svn, this.Projects.CheckCvs(new Project() { Name = "site", VersionControlUrl = svn }, null));
-            answer.Wait();
+            await answer;
         }
 
         [Fact]
