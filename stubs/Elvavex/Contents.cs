@@ -68,7 +68,6 @@ namespace Elvavex.Contents
             {
                 var entity = modelBuilder.Entity(type);
                 entity.HasKey(nameof(ContentBase.UUID));
-                entity.Ignore(nameof(ContentBase.ContentType));
                 entity.Ignore(nameof(ContentBase.Repository));
             }
         }

@@ -23,8 +23,7 @@ namespace Elvavex.Helpers
 
         public static void AddContentWithDefaults<T>(IServiceCollection services) where T : ContentBase, new()
         {
-            lock (ContentTypes)
-                ContentTypes.Add(typeof(T));
+            ContentTypes.Add(typeof(T));
         }
 
         /// <summary>
