@@ -43,18 +43,18 @@ switch (arg(0))
             printFields(editable.GetFields(context), context.Target, "  ");
             break;
         }
-    case "delete-task":
+    case "save-task":
         {
             TaskProcessing task;
             using (var ctx = RepositoryDbContext.Create("projects"))
             {
                 task = ctx.Find<TaskProcessing>(args[1]) ?? throw new Exception($"TaskProcessing {args[1]} not found.");
-                ctx.Remove(task);
+                task.Title = args[2];
                 ctx.SaveChanges();
             }
             var editable = provider.GetRequiredKeyedService<IEditable>(nameof(TaskProcessing));
-            await editable.OnEvent(new EditableEventArgs() { EventType = EditableEventType.Deleted, Context = new EditableContext() { Target = task } });
-            Console.WriteLine($"Deleted {task.Title}, event {task.GoogleId}");
+            await editable.OnEvent(new EditableEventArgs() { EventType = EditableEventType.Saved, Context = new EditableContext() { Target = task } });
+            Console.WriteLine($"Saved {task.Title}, event {task.GoogleId}");
             break;
         }
     case "import-google":
@@ -112,7 +112,7 @@ switch (arg(0))
         Console.WriteLine($"Site {args[1]} created");
         break;
     default:
-        Console.WriteLine("Commands: form, delete-task, import-google, check-bank, check-cvs, checkout, hosting-update, deploy, css-version, debug-local, create-site (see README.md)");
+        Console.WriteLine("Commands: form, save-task, import-google, check-bank, check-cvs, checkout, hosting-update, deploy, css-version, debug-local, create-site (see README.md)");
         return 1;
 }
 return 0;

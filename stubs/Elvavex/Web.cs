@@ -29,7 +29,7 @@ namespace Elvavex.Web.Services.Editable
 {
     public enum EditableEventType
     {
-        Deleted,
+        Saved,
     }
 
     public class EditableEventArgs

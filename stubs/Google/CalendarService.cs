@@ -107,11 +107,11 @@ namespace Google.Apis.Calendar.v3
                 if (this.ShowDeleted != true)
                     items = items.Where(it => it.Status != "cancelled");
                 if (this.TimeMinDateTimeOffset != null)
-                    items = items.Where(it => it.End?.DateTime > this.TimeMinDateTimeOffset.Value.LocalDateTime);
+                    items = items.Where(it => it.End?.At > this.TimeMinDateTimeOffset.Value.LocalDateTime);
                 if (this.TimeMaxDateTimeOffset != null)
-                    items = items.Where(it => it.Start?.DateTime < this.TimeMaxDateTimeOffset.Value.LocalDateTime);
+                    items = items.Where(it => it.Start?.At < this.TimeMaxDateTimeOffset.Value.LocalDateTime);
                 if (this.OrderBy == OrderByEnum.StartTime)
-                    items = items.OrderBy(it => it.Start?.DateTime);
+                    items = items.OrderBy(it => it.Start?.At);
                 if (this.MaxResults != null)
                     items = items.Take(this.MaxResults.Value);
                 return new Events() { Items = items.ToList() };
@@ -143,5 +143,12 @@ namespace Google.Apis.Calendar.v3.Data
     public class EventDateTime
     {
         public DateTime? DateTime { get; set; }
+
+        /// <summary>
+        /// "yyyy-MM-dd" for an all-day event, which has no DateTime.
+        /// </summary>
+        public string Date { get; set; }
+
+        internal DateTime? At => this.DateTime ?? (this.Date == null ? null : System.DateTime.Parse(this.Date));
     }
 }

@@ -32,7 +32,9 @@ namespace ProjectsLib.Tests
                 evt("e2", "Jana - shop", "03", "13:00", "17:00"),
                 evt("e3", "Petr meeting", "04", "08:00", "09:00"),
                 evt("e4", "Karel volno", "05", "08:00", "16:00"),
-                evt("e5", "Jana review", "06", "08:00", "09:00", "3")) + "]");
+                evt("e5", "Jana review", "06", "08:00", "09:00", "3"),
+                "{\"id\": \"e6\", \"start\": {\"dateTime\": \"2026-11-07T08:00:00\"}, \"end\": {\"dateTime\": \"2026-11-07T09:00:00\"}}",
+                "{\"id\": \"e7\", \"summary\": \"Jana training\", \"start\": {\"date\": \"2026-11-09\"}, \"end\": {\"date\": \"2026-11-10\"}}") + "]");
         }
 
         private List<TaskProcessing> storedTasks()
@@ -62,13 +64,13 @@ namespace ProjectsLib.Tests
         }
 
         [Fact]
-        public async Task DeletingATaskWritesItsTitleToItsEvent()
+        public async Task SavingATaskWritesItsTitleToItsEvent()
         {
             this.writeCalendar("Karel: acme web");
             var task = new TaskProcessing() { Title = "Karel: acme web fixes", GoogleId = "e1" };
             var editable = this.Provider.GetRequiredKeyedService<IEditable>("TaskProcessing");
 
-            await editable.OnEvent(new EditableEventArgs() { EventType = EditableEventType.Deleted, Context = new EditableContext() { Target = task } });
+            await editable.OnEvent(new EditableEventArgs() { EventType = EditableEventType.Saved, Context = new EditableContext() { Target = task } });
 
             Assert.Contains("\"summary\": \"Karel: acme web fixes\"", File.ReadAllText(CalendarFile));
         }

@@ -25,6 +25,7 @@ namespace ProjectsLib.Tests
             var site = new ServerManager().Sites["core.local"];
             Assert.Equal(new[] { "*:80:core.local", "*:80:www.core.local" }, site.Bindings.Select(it => it.BindingInformation));
             Assert.Equal(web, Path.GetFullPath(site.Applications[0].VirtualDirectories["/"].PhysicalPath));
+            Assert.NotNull(new ServerManager().ApplicationPools[site.Applications[0].ApplicationPoolName]);
 
             var other = Directory.CreateDirectory(Path.Combine(@"c:\Elvavex\Storm\", "shop")).FullName;
             project.Name = "shop";

@@ -86,9 +86,9 @@ namespace ProjectsLib.Services
             staticSite = serverManager.Sites[domain];
             if (staticSite == null)
             {
-                // CreateSite commits through its own ServerManager, so the site is read again from
-                // a new one before its paths are changed.
-                CreateSite(domain, path, domain);
+                // CreateSite makes and assigns the domain's own pool and commits through its own
+                // ServerManager, so the site is read again from a new one before its paths are changed.
+                CreateSite(domain, path);
                 serverManager = new ServerManager();
                 staticSite = serverManager.Sites[domain];
             }

@@ -84,23 +84,21 @@ namespace ProjectsNS.Services {
                     foreach (var evt in events.Items) {
                         await progress.IncrementMain(1);
                         index++;
-                        // A null Summary throws here and aborts the whole import through the outer
-                        // catch.
-                        string eventTitle = evt.Summary.ToLower().RemoveDiacritics();
+                        // An event without a title counts as one of an unknown user.
+                        string eventTitle = (evt.Summary ?? "").ToLower().RemoveDiacritics();
                         var user = Users.Where(it => eventTitle.Contains(it.Key)).Select(it => it.Value).FirstOrDefault();
                         if (user == null) {
-                            await progress.LogMessage("Unknown user for {0:dd.MM.yyyy HH:mm} : {1}".FormatWith(evt.Start.DateTime.Value, eventTitle));
+                            await progress.LogMessage("Unknown user for {0:dd.MM.yyyy HH:mm} : {1}".FormatWith(evt.Start.DateTime, eventTitle));
                             continue;
                         }
-                        // Events titled "volno" or with colour 3 are skipped after the user check,
-                        // so an unknown user is logged even for them.
-                        if (eventTitle.Contains("volno") || evt.ColorId == "3")
+                        // Events titled "volno", with colour 3 or all-day (no DateTime, so no hours)
+                        // are skipped after the user check, so an unknown user is logged even for them.
+                        if (eventTitle.Contains("volno") || evt.ColorId == "3" || evt.Start.DateTime == null)
                             continue;
 
 
                         var taskProcessiong = ctx.Set<TaskProcessing>().Where(it => it.GoogleId == evt.Id).FirstOrDefault();
-                        // All-day events have no DateTime and throw here; duration in hours, e.g.
-                        // 09:00 to 10:30 gives 1.5.
+                        // Duration in hours, e.g. 09:00 to 10:30 gives 1.5.
                         var time = (decimal)(evt.End.DateTime.Value.Subtract(evt.Start.DateTime.Value).TotalHours);
 
                         if (taskProcessiong == null) {
@@ -124,7 +122,7 @@ namespace ProjectsNS.Services {
                         // Rescales the progress total from the share of days covered; e.g. 50
                         // events over 10 of 30 days gives 150.
                         if (days > 0)
-                            progress.Init((int)Math.Round(index * totalDays / days), 0);
+                            await progress.Init((int)Math.Round(index * totalDays / days), 0);
                     }
                     if (endDate >= stopDate || startDate >= stopDate)
                         break;

@@ -123,9 +123,9 @@ namespace ProjectsNS.Models.Editables
 			// The base handling runs before the calendar update.
 			await base.OnEvent(e);
 
-			// The calendar entry is updated only for the Deleted event type; other events leave it
-			// untouched.
-			if (e.EventType == EditableEventType.Deleted)
+			// The calendar entry is updated only for the Saved event type, so an edited title is
+			// written back; other events leave it untouched.
+			if (e.EventType == EditableEventType.Saved)
 			{
 				var google = Elvavex.Environment.GetService<GoogleImportService>();
 				await google.UpdateEvent(e.Context.GetTarget<TaskProcessing>());
