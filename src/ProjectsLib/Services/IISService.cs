@@ -81,9 +81,7 @@ namespace ProjectsLib.Services
         public void CreateSiteLocal(string path, string domain)
         {
             var serverManager = new ServerManager();
-            Site staticSite = null;
-
-            staticSite = serverManager.Sites[domain];
+            Site staticSite = serverManager.Sites[domain];
             if (staticSite == null)
             {
                 // CreateSite makes and assigns the domain's own pool and commits through its own

@@ -117,13 +117,12 @@ namespace ProjectsLib.Services
             {
                 using (var client = new System.Net.Http.HttpClient())
                 {
-                    var authHeader = new AuthenticationHeaderValue("Basic", "<basic-auth-credentials>");
-                    client.DefaultRequestHeaders.Authorization = authHeader;
+                    client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", "<basic-auth-credentials>");
 
                     // Blocks on the request; any other status, including an authorization failure,
                     // means the URL does not count as a repository.
                     var response = client.GetAsync(url).Result;
-                    return response.StatusCode == System.Net.HttpStatusCode.OK || response.StatusCode == System.Net.HttpStatusCode.Moved || response.StatusCode == System.Net.HttpStatusCode.Moved;
+                    return response.StatusCode == System.Net.HttpStatusCode.OK || response.StatusCode == System.Net.HttpStatusCode.Moved;
                 }
             }
             catch (Exception)
@@ -146,10 +145,10 @@ namespace ProjectsLib.Services
             {
                 case VersionControlType.SvnStorm:
                 case VersionControlType.SvnElvavex:
-                    this.SvnCheckout((prj.VersionControlUrl), localDir);
+                    this.SvnCheckout(prj.VersionControlUrl, localDir);
                     break;
                 case VersionControlType.GitElvavex:
-                    this.GitCheckout((prj.VersionControlUrl), localDir);
+                    this.GitCheckout(prj.VersionControlUrl, localDir);
                     break;
             }
         }
@@ -261,7 +260,7 @@ namespace ProjectsLib.Services
             {
                 string webConfigPath = System.IO.Path.Combine(rootDir, "web.config");
                 var regex = new Regex(@"<!-- version (?<site>[^ ]+) (?<version>[\d|\.]+) -->");
-                var match = System.IO.File.ReadAllLines(webConfigPath).Select(it => regex.Match((string)it)).Where(it => it.Success);
+                var match = System.IO.File.ReadAllLines(webConfigPath).Select(it => regex.Match(it)).Where(it => it.Success);
                 // More than one version comment is an error; none means the project is not
                 // versioned this way.
                 if (match.Count() > 1)
@@ -281,7 +280,7 @@ namespace ProjectsLib.Services
                     info.SitePath = System.IO.Path.Combine(cmsDataDir, matchResult.Groups["site"].Value, "setting.config");
                     info.SiteName = matchResult.Groups["site"].Value;
                     regex = new Regex(@"<Version>(?<version>[\d|\.]+)</Version>");
-                    match = System.IO.File.ReadAllLines(info.SitePath).Select(it => regex.Match((string)it)).Where(it => it.Success);
+                    match = System.IO.File.ReadAllLines(info.SitePath).Select(it => regex.Match(it)).Where(it => it.Success);
                     if (match.Any())
                         info.SiteVersion = new Version(match.First().Groups["version"].Value);
                     else

@@ -42,7 +42,7 @@ namespace ProjectsLib.Services
             var securityString = SecurityHelper.Encrypt(
                 $"CLIENT_SvnDeployService_{info.Date.Ticks}",
                 o => o.UseGlobalLibKeys());
-            var result = this.recieveJSON<SvnResult<string>>(this.rootUrl + $"/?login&loginHash=" + System.Web.HttpUtility.UrlEncode(securityString), false);
+            var result = this.recieveJSON<SvnResult<string>>(this.rootUrl + "/?login&loginHash=" + System.Web.HttpUtility.UrlEncode(securityString), false);
             this.authToken = result.Data;
         }
 

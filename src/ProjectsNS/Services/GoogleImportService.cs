@@ -153,13 +153,10 @@ namespace ProjectsNS.Services {
         /// credential gets full calendar scopes.
         /// </summary>
         internal async Task<CalendarService> createService() {
-            GoogleCredential credential = getCredentials();
-
-            CalendarService service = new CalendarService(new BaseClientService.Initializer() {
-                HttpClientInitializer = credential,
+            return new CalendarService(new BaseClientService.Initializer() {
+                HttpClientInitializer = getCredentials(),
                 ApplicationName = ApplicationName,
             });
-            return service;
         }
 
         internal GoogleCredential getCredentials() {
@@ -169,8 +166,7 @@ namespace ProjectsNS.Services {
                     CalendarService.Scope.Calendar,
                     CalendarService.Scope.CalendarEvents
                 };
-                var credential = GoogleCredential.FromStream(stream).CreateScoped(Scopes);
-                return credential;
+                return GoogleCredential.FromStream(stream).CreateScoped(Scopes);
             }
         }
 

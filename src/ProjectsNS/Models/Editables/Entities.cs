@@ -118,7 +118,7 @@ namespace ProjectsNS.Models.Editables
 			yield return this.Field(it => it.Time).WithEditor(EditFieldType.Number);
 		}
 
-		public async override Task	OnEvent(EditableEventArgs e)
+		public async override Task OnEvent(EditableEventArgs e)
 		{
 			// The base handling runs before the calendar update.
 			await base.OnEvent(e);
