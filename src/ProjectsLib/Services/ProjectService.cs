@@ -58,10 +58,10 @@ namespace ProjectsLib.Services
 
             // The hosting's domain name is used, falling back to the project name; without a
             // hosting the guessed URLs end with an empty segment.
-            var hostingP = hosting != null ? hosting.DomainName.IsNullOrEmpty(project.Name, true) : null;
-            var tryUrlGitElvavex = "https://git.elvavex.example/elrotec-projects/" + hostingP;
-            var tryUrlElvavex = "https://svn.elvavex.example/svn/ElvavexProjects/" + hostingP + "/trunk";
-            var tryUrlStorm = "https://svn.elvavex.example/svn/StormCMS/" + hostingP;
+            var repositoryName = hosting != null ? hosting.DomainName.IsNullOrEmpty(project.Name, true) : null;
+            var tryUrlGitElvavex = "https://git.elvavex.example/elrotec-projects/" + repositoryName;
+            var tryUrlElvavex = "https://svn.elvavex.example/svn/ElvavexProjects/" + repositoryName + "/trunk";
+            var tryUrlStorm = "https://svn.elvavex.example/svn/StormCMS/" + repositoryName;
             return checkGit(tryUrlGitElvavex) ? tryUrlGitElvavex :
                 checkSvn(tryUrlElvavex) ? tryUrlElvavex :
                 checkSvn(tryUrlStorm) ? tryUrlStorm :

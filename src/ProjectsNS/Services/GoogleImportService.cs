@@ -97,22 +97,22 @@ namespace ProjectsNS.Services {
                             continue;
 
 
-                        var taskProcessiong = ctx.Set<TaskProcessing>().Where(it => it.GoogleId == evt.Id).FirstOrDefault();
+                        var taskProcessing = ctx.Set<TaskProcessing>().Where(it => it.GoogleId == evt.Id).FirstOrDefault();
                         // Duration in hours, e.g. 09:00 to 10:30 gives 1.5.
                         var time = (decimal)(evt.End.DateTime.Value.Subtract(evt.Start.DateTime.Value).TotalHours);
 
-                        if (taskProcessiong == null) {
+                        if (taskProcessing == null) {
                             countNew++;
                             // Matching on GoogleId keeps repeated imports from creating
                             // duplicates; existing records are overwritten with the calendar's
                             // values.
-                            taskProcessiong = new TaskProcessing() { Title = evt.Summary, GoogleId = evt.Id, Date = evt.Start.DateTime.Value, Time = time, UserId = user };
+                            taskProcessing = new TaskProcessing() { Title = evt.Summary, GoogleId = evt.Id, Date = evt.Start.DateTime.Value, Time = time, UserId = user };
                         }
-                        taskProcessiong.Title = evt.Summary;
-                        taskProcessiong.Date = evt.Start.DateTime.Value;
-                        taskProcessiong.Time = time;
-                        taskProcessiong.UserId = user;
-                        ctx.Save(taskProcessiong);
+                        taskProcessing.Title = evt.Summary;
+                        taskProcessing.Date = evt.Start.DateTime.Value;
+                        taskProcessing.Time = time;
+                        taskProcessing.UserId = user;
+                        ctx.Save(taskProcessing);
                         // The next window starts at the latest event start seen, so overlapping
                         // events are fetched again but match by GoogleId.
                         if (evt.Start.DateTime != null && evt.Start.DateTime > startDate)

@@ -29,7 +29,7 @@ namespace ProjectsNS.Services {
 
             Pop3Client client = null;
             bool connected = false;
-            int read = 0;
+            int attempts = 0;
             Exception error = null;
             // Retries the connection every 5 s; after seven failed attempts it logs the first
             // error and returns.
@@ -41,7 +41,7 @@ namespace ProjectsNS.Services {
                 } catch (Exception ex) {
                     if (error == null)
                         error = ex;
-                    if (read > 5) {
+                    if (attempts > 5) {
                         logger.LogError(error, "Chyba komunikace POP3 elrotec: " + error.Message);
                         // LastPop3Error is only refreshed at most every 240 minutes; nothing shown
                         // reads it.
@@ -50,7 +50,7 @@ namespace ProjectsNS.Services {
                         }
                         return;
                     }
-                    read++;
+                    attempts++;
                     Thread.Sleep(5000);
                 }
             }
